@@ -147,9 +147,9 @@ public class LoginMaster : FT.BaseMaster {
             if (!string.IsNullOrEmpty(Request.QueryString["Message"])) {
                 LoginUC1.lblLogonMsgText = FT.GenericBL.MsgManager.GetMsgCodeValue(Request.QueryString["Message"].ToString());
                 if (IsMobileRequest) {
-                    LoginUC1.lblLogonMsgText = "tcB txtbd";
+                    LoginUC1.lblLogonMsgCss = "tcB txtbd";
                 } else {
-                    LoginUC1.lblLogonMsgText = "tcB";
+                    LoginUC1.lblLogonMsgCss = "tcB";
                 }
             } else {
                 LoginUC1.lblLogonMsgText = "";

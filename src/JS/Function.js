@@ -1,0 +1,3 @@
+function OpenWindow(url, name) {
+    window.open(url, name);
+}
