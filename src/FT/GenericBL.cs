@@ -2,6 +2,8 @@ using System;
 using System.Configuration;
 using System.Data;
 using System.IO;
+using System.Threading;
+using System.Web;
 using System.Runtime.CompilerServices;
 using System.Web.Hosting;
 
@@ -67,7 +69,15 @@ namespace FT.GenericBL {
     }
 
     public static class ErrorLog {
+        // Response.End (Redirect, Transfer) is no error. Mono at times drops its ThreadAbortException
+        // once a catch block has caught it, and the page goes on: the request is ended again here.
         public static void WriteLog(string page, string method, bool bStackTrace, Exception ex) {
+            if (ex is ThreadAbortException) {
+                if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0) {
+                    Thread.ResetAbort();
+                }
+                HttpContext.Current.Response.End();
+            }
             string entry = DateTime.Now + " " + page + " " + method + ": " + ex.Message + Environment.NewLine;
             if (bStackTrace) {
                 entry += ex.StackTrace + Environment.NewLine;
