@@ -19,4 +19,4 @@
     IP <asp:TextBox ID="txtProxyIP" runat="server" /> Port <asp:TextBox ID="txtProxyPort" runat="server" />
     User <asp:TextBox ID="txtProxyUid" runat="server" /> Password <asp:TextBox ID="txtProxyPwd" runat="server" TextMode="Password" />
 </div>
-<div id="divJS" runat="server" style="display:none">This page needs JavaScript turned on.</div>
+<div id="divJS" runat="server" style="display:none">JavaScript must be on to trade from a phone.</div>
