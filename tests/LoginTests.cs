@@ -82,9 +82,9 @@ public class LoginTests : IClassFixture<Site> {
 
     [Fact]
     public void LogOnOpensTradingWindow() {
-        string page = Open().Logon("DEMO1", "demo1pass", "LoginUC1$chkProxy", "on", "LoginUC1$txtProxyIP", "127.0.0.1", "LoginUC1$txtProxyPort", "3128");
+        string page = Open().Logon("DEMO1", "demo1pass", "LoginUC1$chkProxy", "on", "LoginUC1$txtProxyIP", "127.0.0.1", "LoginUC1$txtProxyPort", "3128", "LoginUC1$txtProxyPwd", "a'b");
         Assert.Contains("src=\"JS/Function.js\"", page);
-        Assert.Contains("OpenWindow('./Trading/NetNet.aspx?ProxyIP=127.0.0.1&ProxyPort=3128&ProxyUid=&ProxyPwd=&ProxyEnabled=true','hMainC1001')", page);
+        Assert.Contains("OpenWindow('./Trading/NetNet.aspx?ProxyIP=127.0.0.1&ProxyPort=3128&ProxyUid=&ProxyPwd=a%27b&ProxyEnabled=true','hMainC1001')", page);
     }
 
     [Fact]

@@ -307,10 +307,10 @@ public class LoginMaster : FT.BaseMaster {
             Response.Write("<script language=\"javascript\" src=\"" + FT.BaseMaster.JSFolder + "Function.js\" type=\"text/javascript\"></script>");
             Response.Write("<script language=\"javascript\" src=\"" + FT.BaseMaster.JSFolder + "Login.js\" type=\"text/javascript\"></script>");
 
-            string queryString = "?ProxyIP=" + LoginUC1.ProxyIP
-                + "&ProxyPort=" + LoginUC1.ProxyPort
-                + "&ProxyUid=" + LoginUC1.ProxyUid
-                + "&ProxyPwd=" + LoginUC1.ProxyPwd;
+            string queryString = "?ProxyIP=" + HttpUtility.UrlEncode(LoginUC1.ProxyIP)
+                + "&ProxyPort=" + HttpUtility.UrlEncode(LoginUC1.ProxyPort)
+                + "&ProxyUid=" + HttpUtility.UrlEncode(LoginUC1.ProxyUid)
+                + "&ProxyPwd=" + HttpUtility.UrlEncode(LoginUC1.ProxyPwd);
             if (LoginUC1.IsProxyEnabled) {
                 queryString += "&ProxyEnabled=true";
             } else {

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Security.Cryptography;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
@@ -78,7 +79,7 @@ public class LoginUC : UserControl {
         DataRow row = bForceLogin ? (DataRow)Session["ForceLogin"] : FT.GenericBL.DataStore.Find("user", "id", txtUserId.Text.Trim());
         if (row == null) {
             msgCode = "10001";
-        } else if (!bForceLogin && row["pwd"].ToString() != txtPassword.Text) {
+        } else if (!bForceLogin && row["pwd"].ToString() != Convert.ToBase64String(new Rfc2898DeriveBytes(txtPassword.Text, Convert.FromBase64String(row["salt"].ToString()), 100000, HashAlgorithmName.SHA256).GetBytes(32))) {
             msgCode = "10002";
         } else if (DateTime.Parse(row["expiry"].ToString()) < DateTime.Today) {
             msgCode = "10007";
