@@ -145,7 +145,7 @@ public class LoginMaster : FT.BaseMaster {
             }
 
             if (!string.IsNullOrEmpty(Request.QueryString["Message"])) {
-                LoginUC1.lblLogonMsgText = FT.GenericBL.MsgManager.GetMsgCodeValue(Request.QueryString["Message"].ToString());
+                LoginUC1.lblLogonMsgText = FT.GenericBL.MsgManager.GetMsgCodeValue(Request.QueryString["Message"]);
                 if (IsMobileRequest) {
                     LoginUC1.lblLogonMsgCss = "tcB txtbd";
                 } else {
@@ -203,7 +203,7 @@ public class LoginMaster : FT.BaseMaster {
                 } else if (msgCode == "10008" || msgCode == "10021") {
                     divLogin.Style.Add("display", "none");
                     divForceLogin.Style.Add("display", "block");
-                    ((Control)btnNo).Focus();
+                    btnNo.Focus();
                 } else {
                     LoginUC1.lblLogonMsgText = msgText;
                 }
@@ -224,7 +224,7 @@ public class LoginMaster : FT.BaseMaster {
                         string physicalPath = HttpContext.Current.Server.MapPath(strFilePath);
                         reader = new StreamReader(physicalPath);
                         content = reader.ReadToEnd();
-                        HttpContext.Current.Cache.Add(strCacheName, content, null, DateTime.Now.AddMinutes(20d), Cache.NoSlidingExpiration, CacheItemPriority.Normal, null);
+                        HttpContext.Current.Cache.Add(strCacheName, content, null, DateTime.Now.AddMinutes(20), Cache.NoSlidingExpiration, CacheItemPriority.Normal, null);
                     }
                 } else {
                     content = (string)HttpContext.Current.Cache[strCacheName];
@@ -336,7 +336,7 @@ public class LoginMaster : FT.BaseMaster {
             if (hidAction.Value == "0") {
                 result = FT.Utility.Authenticate(user.UserId, user.GroupId, otp, true, user.SSOEnabled, user.SSOAPPId, user.SSOInstanceId);
                 if (result.Length > 0) {
-                    string[] parts = result.Split(new char[] { Convert.ToChar("|") });
+                    string[] parts = result.Split('|');
                     if (parts[0] == "0") {
                         LoginUser(user.LoginThroughOdin);
                     } else {
@@ -347,7 +347,7 @@ public class LoginMaster : FT.BaseMaster {
                 string nextOtp = txtOtp2.Value;
                 result = FT.Utility.Synchronize(FT.SessionManager.GetLoggedinUser.UserId, FT.SessionManager.GetLoggedinUser.GroupId, otp, nextOtp);
                 if (result.Length > 0) {
-                    string[] parts = result.Split(new char[] { Convert.ToChar("|") });
+                    string[] parts = result.Split('|');
                     lblAuth.Text = parts[1];
                 }
             }
