@@ -218,19 +218,17 @@ public class LoginMaster : FT.BaseMaster {
         StreamReader reader = null;
         string content = "";
         try {
-            try {
-                if (!FT.TradingBL.CommonMethods.CacheCheck(strCacheName)) {
-                    if (File.Exists(HttpContext.Current.Server.MapPath(strFilePath))) {
-                        string physicalPath = HttpContext.Current.Server.MapPath(strFilePath);
-                        reader = new StreamReader(physicalPath);
-                        content = reader.ReadToEnd();
-                        HttpContext.Current.Cache.Add(strCacheName, content, null, DateTime.Now.AddMinutes(20), Cache.NoSlidingExpiration, CacheItemPriority.Normal, null);
-                    }
-                } else {
-                    content = (string)HttpContext.Current.Cache[strCacheName];
+            if (!FT.TradingBL.CommonMethods.CacheCheck(strCacheName)) {
+                if (File.Exists(HttpContext.Current.Server.MapPath(strFilePath))) {
+                    string physicalPath = HttpContext.Current.Server.MapPath(strFilePath);
+                    reader = new StreamReader(physicalPath);
+                    content = reader.ReadToEnd();
+                    HttpContext.Current.Cache.Add(strCacheName, content, null, DateTime.Now.AddMinutes(20), Cache.NoSlidingExpiration, CacheItemPriority.Normal, null);
                 }
-            } catch {
+            } else {
+                content = (string)HttpContext.Current.Cache[strCacheName];
             }
+        } catch {
         } finally {
             if (reader != null) {
                 reader.Close();
